@@ -1,0 +1,9 @@
+namespace SL
+{
+    enum GreedySearchAction
+    {
+        Add,
+        Remove,
+        Reverse
+    }
+}

@@ -1,0 +1,4 @@
+namespace SL
+{
+    public delegate void ProgressDelegate();
+}

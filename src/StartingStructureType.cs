@@ -1,0 +1,8 @@
+namespace SL
+{
+    enum StartingStructureType
+    {
+        Empty,
+        Random
+    }
+}
