@@ -403,9 +403,9 @@ namespace SL
                         {
                             BidirectionalGraph<State, Edge<State>> facGraph = null;
                             if (!facToGraph.TryGetValue(f.Name, out facGraph) || facGraph is null) { throw new Exception("It's no longer possible to find factor \"" + f.Name + "\""); }
-                            sourceState = f.States.Find(delegate(State s) { return s.Name.CompareTo(source) == 0; });
-                            targetState = f.States.Find(delegate(State s) { return s.Name.CompareTo(target) == 0; });
-                            facGraph.AddEdge(new Edge<State>(sourceState, targetState));
+                            State facSourceState = f.States.Find(delegate(State s) { return s.Name.CompareTo(source) == 0; });
+                            State facTargetState = f.States.Find(delegate(State s) { return s.Name.CompareTo(target) == 0; });
+                            facGraph.AddEdge(new Edge<State>(facSourceState, facTargetState));
                         }
                     }
                 }
