@@ -101,6 +101,7 @@ namespace SL
         private void PerformSearch(object threadIdObject)
         {
             Task task = null;
+            Random random = null;
 
             if (!(threadIdObject is int)) { throw new ArgumentException("object threadId is not int"); }
             int threadId = (int)threadIdObject;
@@ -110,13 +111,15 @@ namespace SL
                 if (pTasks.Count > 0)
                 {
                     task = pTasks.Dequeue();
+                    // Random is not thread-safe: each search gets one of its own
+                    random = new Random(pRandom.Next());
                 }
             }
 
             if (!(task is null))
             {
 
-                pDecomposableLearners[threadId] = new DecomposableLearner(pScoreFunctionType, Progress, task.Factor, pStreamWriters[threadId], pRandom, task.Name);
+                pDecomposableLearners[threadId] = new DecomposableLearner(pScoreFunctionType, Progress, task.Factor, pStreamWriters[threadId], random, task.Name);
 
                 if (pScoreFunctionType == ScoreFunctionType.AIC || pScoreFunctionType == ScoreFunctionType.BIC)
                 {

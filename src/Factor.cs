@@ -101,6 +101,28 @@ namespace SL
             return result;
         }
 
+        public Int32[,] GetContingencyTable(State state1, List<State> states2)
+        {
+            int columns = 1;
+            foreach (State state2 in states2)
+            {
+                columns *= state2.NumberOfStates;
+            }
+            Int32[,] result = new Int32[state1.NumberOfStates, columns];
+
+            foreach (Configuration c in Configurations)
+            {
+                // the column is the joint configuration of states2, each value a digit of its own number of states
+                int col = 0;
+                foreach (State state2 in states2)
+                {
+                    col = col * state2.NumberOfStates + c.Observations.Find(a => a.State.CompareTo(state2) == 0).Value - state2.MinObservationValue;
+                }
+                result[c.Observations.Find(a => a.State.CompareTo(state1) == 0).Value - state1.MinObservationValue, col]++;
+            }
+            return result;
+        }
+
         public Double JointProbability(BidirectionalGraph<State, Edge<State>> graph, Dictionary<String, Int32> evidence) {
             Double result = 1;
             List<Edge<State>> eiterable;
@@ -166,6 +188,7 @@ namespace SL
                 if (sum == 0)
                 {
                     System.Console.WriteLine("The combination of evidence is not found in the data");
+                    return 0;
                 }
 
 
@@ -201,13 +224,19 @@ namespace SL
             return SingleCount(S, s, Configurations);
         }
 
-        private double SingleCountConditioned(State S, int s, State cS, int cs)
+        // whether the configuration holds each of the observations
+        private bool HoldsAll(Configuration c, IEnumerable<Observation> observations)
+        {
+            return observations.All(x => c.Observations.Exists(o => ((o.Value == x.Value) && (o.State.CompareTo(x.State) == 0))));
+        }
+
+        private double SingleCountConditioned(State S, int s, IEnumerable<Observation> cs)
         {
             List<Configuration> newConfigurations = new List<Configuration>();
 
             foreach (Configuration c in Configurations)
             {
-                if (c.Observations.Exists(o => ((o.Value == cs) && (o.State.CompareTo(cS) == 0))))
+                if (HoldsAll(c, cs))
                 {
                     newConfigurations.Add(c);
                 }
@@ -215,13 +244,13 @@ namespace SL
             return SingleCount(S, s, newConfigurations);
         }
 
-        private double DoubleCountConditioned(State S1, int s1, State S2, int s2, State cS, int cs)
+        private double DoubleCountConditioned(State S1, int s1, State S2, int s2, IEnumerable<Observation> cs)
         {
             List<Configuration> newConfigurations = new List<Configuration>();
 
             foreach (Configuration c in Configurations)
             {
-                if (c.Observations.Exists(o => ((o.Value == cs) && (o.State.CompareTo(cS) == 0))))
+                if (HoldsAll(c, cs))
                 {
                     newConfigurations.Add(c);
                 }
@@ -292,28 +321,29 @@ namespace SL
             double Pabc;
             double Pc;
             double tempResult;
-            foreach (State C in Xs)
+            if (Xs.Count > 0)
             {
-                for (int c = C.MinObservationValue; c <= C.MaxObservationValue; c++)
+                // each joint configuration of the states conditioned on
+                foreach (IEnumerable<Observation> cs in CProd.Combinations(Xs.Select(C => Enumerable.Range(C.MinObservationValue, C.NumberOfStates).Select(c => new Observation(C, c))).ToArray()))
                 {
                     tempResult = 0;
                     for (int a = A.MinObservationValue; a <= A.MaxObservationValue; a++)
                     {
-                        Pac = SingleCountConditioned(A, a, C, c);
+                        Pac = SingleCountConditioned(A, a, cs);
                         if (Pac == 0)
                             continue;
                         for (int b = B.MinObservationValue; b <= B.MaxObservationValue; b++)
                         {
-                            Pbc = SingleCountConditioned(B, b, C, c);
+                            Pbc = SingleCountConditioned(B, b, cs);
                             if (Pbc == 0)
                                 continue;
-                            Pabc = DoubleCountConditioned(A, a, B, b, C, c);
+                            Pabc = DoubleCountConditioned(A, a, B, b, cs);
                             if (Pabc == 0)
                                 continue;
                             tempResult += Pabc * Convert.ToDouble(Math.Log(Convert.ToDouble(Pabc / (Pac * Pbc))));
                         }
                     }
-                    Pc = SingleCount(C, c);
+                    Pc = Convert.ToDouble(Configurations.FindAll(conf => HoldsAll(conf, cs)).Count) / Convert.ToDouble(Configurations.Count);
                     result += Pc * tempResult;
                 }
             }

@@ -28,5 +28,18 @@ namespace SL.Tests
             Assert.Contains("Random00 has score", best);
             Assert.True(SLRun.Drawn(Path.Combine(path, "Type_1", "final-NoEdges_SCORE" + bestScore + ".png")));
         }
+
+        [Fact]
+        public void ScoresANodeByTheJointConfigurationsOfItsParents()
+        {
+            // X1 --> X3 <-- X2, X1 and X2 independent
+            string folder = SLRun.NewFolder("@ X1 X2 X3 #\nA 0 0 0 36\nA 0 0 1 4\nA 0 1 0 20\nA 0 1 1 20\nA 1 0 0 20\nA 1 0 1 20\nA 1 1 0 4\nA 1 1 1 36\n");
+
+            SLRun.Main(folder, "n\nAIC 0\nq\n", "data.txt");
+
+            string info = SLRun.ReadAll(Path.Combine(folder, "AIC"), "info-*.log");
+            Assert.Contains("Added the edge X1 --> X3", info);
+            Assert.Contains("Added the edge X2 --> X3 (delta = 21.4868963897683) => score = -443.519647487142", info);
+        }
     }
 }

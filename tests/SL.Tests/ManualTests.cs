@@ -25,6 +25,19 @@ namespace SL.Tests
         }
 
         [Fact]
+        public void GivesZeroWhereTheParentsWereNeverObservedTogether()
+        {
+            string folder = SLRun.NewFolder("@ X1 X2 X3 #\nA 0 0 0 3\nA 0 1 1 2\nA 1 0 1 2\n");
+            File.WriteAllText(Path.Combine(folder, "edges.txt"), "X1: X3\nX2: X3\n");
+
+            SLRun.InTerminal(folder, "a\nyes\nM\nyedges.txt\nq\n");
+
+            string log = File.ReadAllText(Path.Combine(folder, "Manual", "A.log"));
+            Assert.Contains("P( X1 = 1 , X2 = 1 , X3 = 1 ) = 0 (relative frequency is 0/7 = 0)", log);
+            Assert.Contains("sum(P) = 0.918367346938776", log);
+        }
+
+        [Fact]
         public void MakesTheEdgesChosenKeyByKey()
         {
             string folder = SLRun.NewFolder(SLRun.ChainData);

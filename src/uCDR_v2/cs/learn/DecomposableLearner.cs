@@ -131,24 +131,25 @@ namespace SL
                 foreach (State current in PS)
                 {
                     modelDegreesOfFreedom *= (current.NumberOfStates - current.NumberOfUnusedStates);
+                }
 
-                    int[,] xAndCurrentStateTable = pFactor.GetContingencyTable(x, current);
+                // the joint configurations of the parents are the columns
+                int[,] xAndParentsTable = pFactor.GetContingencyTable(x, PS);
 
-                    for (int col = 0; col < xAndCurrentStateTable.GetLength(1); col++)
+                for (int col = 0; col < xAndParentsTable.GetLength(1); col++)
+                {
+                    int sum = 0;
+
+                    for (int row = 0; row < xAndParentsTable.GetLength(0); row++)
                     {
-                        int sum = 0;
+                        sum += xAndParentsTable[row, col];
+                    }
 
-                        for (int row = 0; row < xAndCurrentStateTable.GetLength(0); row++)
+                    for (int row = 0; row < xAndParentsTable.GetLength(0); row++)
+                    {
+                        if (xAndParentsTable[row, col] > 0)
                         {
-                            sum += xAndCurrentStateTable[row, col];
-                        }
-
-                        for (int row = 0; row < xAndCurrentStateTable.GetLength(0); row++)
-                        {
-                            if (xAndCurrentStateTable[row, col] > 0)
-                            {
-                                xicScore += Convert.ToDouble(xAndCurrentStateTable[row, col] * Math.Log(Convert.ToDouble(xAndCurrentStateTable[row, col]) / Convert.ToDouble(sum), 2));
-                            }
+                            xicScore += Convert.ToDouble(xAndParentsTable[row, col] * Math.Log(Convert.ToDouble(xAndParentsTable[row, col]) / Convert.ToDouble(sum), 2));
                         }
                     }
                 }
