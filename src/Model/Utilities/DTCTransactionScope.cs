@@ -424,7 +424,16 @@ namespace SL.SL.BL.Utilities
                 _outSqlToken = _httpContextAccessor.HttpContext.Request.Headers[outSqlTransactionTokenKey];
                 _logger.LogInformation($"found a transaction token with value: {{TransactionToken}}", _outSqlToken);
 
-                _Transaction.Dispose();
+                try
+                {
+                    _Transaction.Dispose();
+                }
+                catch when (!string.IsNullOrEmpty(_outSqlToken))
+                {
+                    // the local transaction aborted: the remote one is rolled back too
+                    RollbackTransaction();
+                    throw;
+                }
 
                 if (!string.IsNullOrEmpty(_outSqlToken))
                 {

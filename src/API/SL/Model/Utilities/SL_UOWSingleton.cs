@@ -13,9 +13,15 @@ namespace SL.Model.SL.BL.Utilities
 
         public static IServLoc_UnitOfWork GetSL_UOWInstance()
         {
-            sL_UOWInstance.SL_UOWdb = new ServLoc_UnitOfWork(null, new ServiceLoc_Entities());
+            lock (lockObj)
+            {
+                if (sL_UOWInstance.SL_UOWdb == null)
+                {
+                    sL_UOWInstance.SL_UOWdb = new ServLoc_UnitOfWork(null, new ServiceLoc_Entities());
+                }
 
-            return sL_UOWInstance.SL_UOWdb;
+                return sL_UOWInstance.SL_UOWdb;
+            }
         }
     }
 }
