@@ -41,5 +41,17 @@ namespace SL.Tests
             Assert.Contains("Added the edge X1 --> X3", info);
             Assert.Contains("Added the edge X2 --> X3 (delta = 21.4868963897683) => score = -443.519647487142", info);
         }
+
+        [Fact]
+        public void ScoresEveryObservedValueOfANodeWithoutParents()
+        {
+            // X1 is never 1
+            string folder = SLRun.NewFolder("@ X1 X2 #\nA 0 0 30\nA 0 1 10\nA 2 0 10\nA 2 1 30\n");
+
+            SLRun.Main(folder, "n\nAIC 0\nq\n", "data.txt");
+
+            string info = SLRun.ReadAll(Path.Combine(folder, "AIC"), "info-*.log");
+            Assert.Contains("Starting structure has score = -162", info);
+        }
     }
 }

@@ -113,12 +113,12 @@ namespace SL
                 int[] xStateCounts = x.GetStateCounts;
                 int sum = 0;
 
-                for (int i = 0; i < maxIndexToUse; i++)
+                for (int i = 0; i < xStateCounts.Length; i++)
                 {
                     sum += xStateCounts[i];
                 }
 
-                for (int i = 0; i < maxIndexToUse; i++)
+                for (int i = 0; i < xStateCounts.Length; i++)
                 {
                     if (xStateCounts[i] > 0)
                     {
