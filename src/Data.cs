@@ -37,7 +37,7 @@ namespace SL
 
         ProgressDetailedDelegate pProgressDelegate;
         object pProgressLock = new object();
-        int pFactorsInTotal;
+        int pStructuresInTotal;
 
         public Data(string path, string delimiters, ProgressDetailedDelegate progressDelegate)
         {
@@ -66,7 +66,7 @@ namespace SL
                     numberOfEstimates += f.StructureCount();
 	            }
 
-                pProgressDelegate(numberOfEstimates, pFactorsInTotal);
+                pProgressDelegate(numberOfEstimates, pStructuresInTotal);
             }
         }
 
@@ -74,7 +74,7 @@ namespace SL
         {
             lock (pProgressLock)
             {
-                pProgressDelegate(pFactorsInTotal, pFactorsInTotal);
+                pProgressDelegate(pStructuresInTotal, pStructuresInTotal);
             }
         }
         
@@ -95,7 +95,7 @@ namespace SL
 
             }
 
-            pFactorsInTotal = pFactorList.Count * (1 + pNumberOfRandomsPerFactor);
+            pStructuresInTotal = pFactorList.Count * (1 + pNumberOfRandomsPerFactor);
         }
 
         private void PerformSearch(object threadIdObject)
