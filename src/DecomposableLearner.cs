@@ -122,7 +122,7 @@ namespace SL
                 {
                     if (xStateCounts[i] > 0)
                     {
-                        xicScore += Convert.ToDouble(xStateCounts[i] * Math.Log(Convert.ToDouble(xStateCounts[i]) / Convert.ToDouble(sum), 2)); 
+                        xicScore += xStateCounts[i] * Math.Log(Convert.ToDouble(xStateCounts[i]) / Convert.ToDouble(sum), 2); 
                     }
                 }
             }
@@ -149,7 +149,7 @@ namespace SL
                     {
                         if (xAndParentsTable[row, col] > 0)
                         {
-                            xicScore += Convert.ToDouble(xAndParentsTable[row, col] * Math.Log(Convert.ToDouble(xAndParentsTable[row, col]) / Convert.ToDouble(sum), 2));
+                            xicScore += xAndParentsTable[row, col] * Math.Log(Convert.ToDouble(xAndParentsTable[row, col]) / Convert.ToDouble(sum), 2);
                         }
                     }
                 }
@@ -158,10 +158,10 @@ namespace SL
             switch (pScoreFunctionType)
             {
                 case ScoreFunctionType.AIC:
-                    xicScore -= Convert.ToDouble(modelDegreesOfFreedom * (maxIndexToUse - 1));
+                    xicScore -= modelDegreesOfFreedom * (maxIndexToUse - 1);
                     break;
                 case ScoreFunctionType.BIC:
-                    xicScore -= Convert.ToDouble(0.5 * pLogN * modelDegreesOfFreedom * (maxIndexToUse - 1));
+                    xicScore -= 0.5 * pLogN * modelDegreesOfFreedom * (maxIndexToUse - 1);
                     break;
             }
 
@@ -550,7 +550,7 @@ namespace SL
         {
             List<List<State>> sets = new List<List<State>>();
 
-            int n = Convert.ToInt32(Math.Pow(Convert.ToDouble(2), Convert.ToDouble(S.Count)));
+            int n = Convert.ToInt32(Math.Pow(2, S.Count));
 
             for (int i = 0; i < n; i++)
             {
@@ -579,7 +579,7 @@ namespace SL
             List<List<State>> sets = new List<List<State>>();
 
             // calculate number of iterations of dicimal representations of binary numbers (i.e. ignore zeros before MSB)
-            int n = Convert.ToInt32(Math.Pow(Convert.ToDouble(2), Convert.ToDouble(S.Count)));
+            int n = Convert.ToInt32(Math.Pow(2, S.Count));
 
             // iterate over all decimal numbers
             for (int i = 0; i < n; i++)
@@ -629,7 +629,7 @@ namespace SL
         {
             double CMI = pFactor.CMI(A, B, X);
 
-            double G2 = 2 * pFactor.Configurations.Count * Convert.ToDouble(CMI);
+            double G2 = 2 * pFactor.Configurations.Count * CMI;
 
             double degreesOfFreedom =
                     Convert.ToDouble(A.NumberOfStates - A.NumberOfUnusedStates - 1) *
@@ -637,7 +637,7 @@ namespace SL
 
             foreach (State state in X)
             {
-                degreesOfFreedom *= Convert.ToDouble(state.NumberOfStates - state.NumberOfUnusedStates);
+                degreesOfFreedom *= state.NumberOfStates - state.NumberOfUnusedStates;
             }
 
             double pValue = chisquaredistr.chisquarecdistribution(degreesOfFreedom, G2);

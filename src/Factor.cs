@@ -311,7 +311,7 @@ namespace SL
                         double Pab = DoubleCount(A, a, B, b);
                         if (Pab == 0)
                             continue;
-                        result += Pab * Convert.ToDouble(Math.Log(Convert.ToDouble(Pab / (Pa * Pb))));
+                        result += Pab * Math.Log(Pab / (Pa * Pb));
                     }
                 }
             }
@@ -340,7 +340,7 @@ namespace SL
                             Pabc = DoubleCountConditioned(A, a, B, b, cs);
                             if (Pabc == 0)
                                 continue;
-                            tempResult += Pabc * Convert.ToDouble(Math.Log(Convert.ToDouble(Pabc / (Pac * Pbc))));
+                            tempResult += Pabc * Math.Log(Pabc / (Pac * Pbc));
                         }
                     }
                     Pc = Convert.ToDouble(Configurations.FindAll(conf => HoldsAll(conf, cs)).Count) / Convert.ToDouble(Configurations.Count);
