@@ -19,21 +19,17 @@ namespace SL
 
 		public int CompareTo (Configuration x)
 		{
-			Configuration thisConfiguration = this;
-			
 			if (x == null) {
 				throw new ArgumentNullException ();
 			}
 
-			if (x.Observations.Count != thisConfiguration.Observations.Count) {
+			if (x.Observations.Count != Observations.Count) {
 				throw new ArgumentException ("x.Observations.Count != this.Observations.Count");
 			}
 			
 			Observation ox = null;
 			bool allEquals = true;
-			foreach (Observation o in thisConfiguration.Observations) {
-				ox = null;
-				
+			foreach (Observation o in Observations) {
 				ox = x.Observations.Find (delegate (Observation obj) {return o.StateName == obj.StateName;});
 				if (ox == null) {
 					throw new ArgumentException (o.StateName + " not found in x");
@@ -48,7 +44,7 @@ namespace SL
 			if (allEquals) {
 				return 0;
 			} else {
-				return (thisConfiguration.Count < x.Count) ? 1 : -1;
+				return (Count < x.Count) ? 1 : -1;
 			}
 		}
 

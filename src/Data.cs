@@ -330,7 +330,6 @@ namespace SL
 
             ConsoleKeyInfo consoleKeyInfo;
 
-            consoleKeyInfo = new ConsoleKeyInfo();
             textWriter.WriteLine();
             List<State> stateCandidates;
             bool made = false;

@@ -723,7 +723,6 @@ namespace SL
 
             // STEP 2
             int numberOfAdjacents = 0;
-            int numberOfVerticesWithAtLeastINeighbors = skeleton.EdgeCount;
 
             List<State> nodesWithAtLeastINeighbors = NodesWithAtLeastINeighbors(skeleton, numberOfAdjacents + 1);
 
