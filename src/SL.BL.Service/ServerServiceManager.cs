@@ -30,8 +30,7 @@ namespace ServiceLocator.Managers
         /// </returns>
         public Dictionary<string, string> GetServerList()
         {
-            var db = _SerRepo.Get().Select(a => new ServerPath { key = a.Name, value = a.Url }).ToDictionary(a => a.key, a => a.value);
-            return db;
+            return _SerRepo.Get().Select(a => new ServerPath { key = a.Name, value = a.Url }).ToDictionary(a => a.key, a => a.value);
         }
     }
 }
