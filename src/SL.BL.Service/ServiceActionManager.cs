@@ -35,9 +35,8 @@ namespace ServiceLocator.Managers
         /// <returns>Return URL</returns>
         public string GetServiceURL(string ServiceName)
         {
-            ServiceAction db = _SerActionRepo.GetServiceActionByName(ServiceName);
-            string ServiceUrl = db.ServerService.Url + db.Url;
-            return ServiceUrl;
+            ServiceAction serviceAction = _SerActionRepo.GetServiceActionByName(ServiceName);
+            return serviceAction.ServerService.Url + serviceAction.Url;
         }
 
         /// <summary>
