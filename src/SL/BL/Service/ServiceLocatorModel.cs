@@ -96,14 +96,14 @@ namespace SL.BL.Service
         // Create or Get HttpClient Instance for each server
         private static HttpClient GetHttpClientWorker(string ServiceUrl)
         {
-            Uri serverServiceName = new Uri(ServiceUrl);
+            Uri serverServiceUri = new Uri(ServiceUrl);
 
-            if (HttpClientDictionary.ContainsKey(serverServiceName.OriginalString))
+            if (HttpClientDictionary.ContainsKey(serverServiceUri.OriginalString))
             {
-                return HttpClientDictionary[serverServiceName.OriginalString];
+                return HttpClientDictionary[serverServiceUri.OriginalString];
             }
             else
-                return CreatNewHttpClientObj(serverServiceName);
+                return CreatNewHttpClientObj(serverServiceUri);
         }
 
         private static HttpClient CreatNewHttpClientObj(Uri HostURL)

@@ -118,10 +118,10 @@ namespace SL.BL.Service
         // Create or Get HttpClient Instance for each server
         private HttpClient GetHttpClientWorker(string ServiceUrl)
         {
-            Uri serverServiceName = new Uri(ServiceUrl);
+            Uri serverServiceUri = new Uri(ServiceUrl);
 
             var HostName = Dns.GetHostName();
-            Uri newUrl = new Uri(ServiceUrl.Replace(serverServiceName.Host, HostName));
+            Uri newUrl = new Uri(ServiceUrl.Replace(serverServiceUri.Host, HostName));
 
             if (HttpClientDictionary.ContainsKey(newUrl.OriginalString))
             {
