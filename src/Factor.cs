@@ -125,7 +125,7 @@ namespace SL
 
         public Double JointProbability(BidirectionalGraph<State, Edge<State>> graph, Dictionary<String, Int32> evidence) {
             Double result = 1;
-            List<Edge<State>> eiterable;
+            List<Edge<State>> inEdges;
 
             foreach (State state in this.pStates)
             {
@@ -141,8 +141,8 @@ namespace SL
                     return 0;
                 }
                 List<State> parents = new List<State>();
-                eiterable = new List<Edge<State>>(graph.InEdges(state));
-                foreach (Edge<State> e in eiterable)
+                inEdges = new List<Edge<State>>(graph.InEdges(state));
+                foreach (Edge<State> e in inEdges)
                     parents.Add(e.Source);
 
 
