@@ -43,6 +43,8 @@ namespace SL
 		
 			if (allEquals) {
 				return 0;
+			} else if (Count == x.Count) {
+				return Observations.Find (delegate (Observation obj) {return obj.StateName == ox.StateName;}).Value.CompareTo (ox.Value);
 			} else {
 				return (Count < x.Count) ? 1 : -1;
 			}
