@@ -675,11 +675,11 @@ namespace SL
                 {
                     pFactorDictionary.Add(factorName, new Factor(factorName));
 
-                    if (!Directory.Exists(pPathPrefix + "/" + factorName))
+                    if (!Directory.Exists(System.IO.Path.Combine(pPathPrefix, factorName)))
                     {
                         try
                         {
-                            Directory.CreateDirectory(pPathPrefix + "/" + factorName);
+                            Directory.CreateDirectory(System.IO.Path.Combine(pPathPrefix, factorName));
                         }
                         catch { }
                     }
@@ -718,11 +718,11 @@ namespace SL
             {
                 pFactorDictionary.Add(onlyFactor.Name, onlyFactor);
 
-                if (!Directory.Exists(pPathPrefix + "/" + onlyFactorName))
+                if (!Directory.Exists(System.IO.Path.Combine(pPathPrefix, onlyFactorName)))
                 {
                     try
                     {
-                        Directory.CreateDirectory(pPathPrefix + "/" + onlyFactorName);
+                        Directory.CreateDirectory(System.IO.Path.Combine(pPathPrefix, onlyFactorName));
                     }
                     catch { }
                 }
