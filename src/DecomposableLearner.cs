@@ -496,7 +496,7 @@ namespace SL
                         Edge<State> edgeToReverseReverted = new Edge<State>(edgeToReverse.Target, edgeToReverse.Source);
                         graph.RemoveEdge(edgeToReverse);
                         graph.AddEdge(edgeToReverseReverted);
-                        possibleEdges.Remove(edgeToReverseReverted);
+                        possibleEdges.RemoveAll(e => e.Source == edgeToReverseReverted.Source && e.Target == edgeToReverseReverted.Target);
                         possibleEdges.Add(edgeToReverse);
                         messeage = messeageReverse;
                         break;
