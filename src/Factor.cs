@@ -64,8 +64,8 @@ namespace SL
             {
                 //Default sort order of sort is ascending
                 pStructures.Sort((a, b) => a.Score.CompareTo(b.Score) * -1);
+                return pStructures.ToArray();
             }
-            return pStructures.ToArray();
         }
 
 
@@ -367,12 +367,12 @@ namespace SL
                 result.AppendLine("<a href=\"#" + States[i].Name + "\">" + States[i].Name + "</a> vs.: {");
                 for (int j = 0; j < i; j++)
                 {
-                    if (j < i) result.Append(", ");
+                    if (j > 0) result.Append(", ");
                     result.AppendLine("<a href=\"#" + States[j].Name + "-" + States[i].Name + "\">" + States[j].Name + "</a>");
                 }
                 for (int j = i + 1; j < States.Count; j++)
                 {
-                    if (j > i + 1) result.Append(", ");
+                    if (i > 0 || j > i + 1) result.Append(", ");
                     result.AppendLine("<a href=\"#" + States[i].Name + "-" + States[j].Name + "\">" + States[j].Name + "</a>");
                 }
                 result.AppendLine("}<br />");
