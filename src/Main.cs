@@ -151,9 +151,10 @@ namespace SL
 						{
 							string[] act = line.Split (new string[] {" "}, StringSplitOptions.None);
 		
-							if (act.Length == 0)
+							if (act[0].Length == 0)
 							{
 								Console.WriteLine ("Please enter a command");
+								continue;
 							}
 		
 							if (act[0] == "AIC")
