@@ -76,7 +76,7 @@ namespace SL
 
             pMaxObservationValue = maxObserv;
             pMinObservationValue = minObserv;
-            pNumberOfStates = maxObserv - minObserv + 1;
+            pNumberOfStates = (pObservations.Count == 0) ? 0 : maxObserv - minObserv + 1;
             pNumberOfStatesCalculated = true;
         }
 
