@@ -18,7 +18,7 @@ namespace SL.BL.Service
     {
         private const double TimeOut = 25;
 
-        private static ConcurrentDictionary<string, HttpClient> _HttpClientDictionary;
+        private static ConcurrentDictionary<string, HttpClient> _HttpClientDictionary = new ConcurrentDictionary<string, HttpClient>();
         private static ConcurrentDictionary<string, HttpClient> HttpClientDictionary
         {
             get
