@@ -489,7 +489,7 @@ namespace SL.SL.BL.Utilities
             {
                 _logger.LogError("DTCCoordinatorController RollbackTransaction responded with exception message={ExceptionMessage}", result?.InternalResponseException?.ExceptionMessage);
 
-                throw new Exception();
+                throw new Exception("DTCCoordinatorController RollbackTransaction responded with status code " + result?.StatusCode + " and exception message=" + result?.InternalResponseException?.ExceptionMessage);
             }
 
             _logger.LogInformation("transaction rollbacked with token {TransactionToken}", _outSqlToken);
