@@ -469,7 +469,7 @@ namespace SL.SL.BL.Utilities
             {
                 _logger.LogError("DTCCoordinatorController RollbackTransaction with token {TransactionToken} responded with exception message={ExceptionMessage}", _outSqlToken, result?.InternalResponseException?.ExceptionMessage);
 
-                throw new Exception();
+                throw new Exception("DTCCoordinatorController CommitTransaction responded with status code " + result?.StatusCode + " and exception message=" + result?.InternalResponseException?.ExceptionMessage);
             }
 
             _logger.LogInformation("transaction committed  with token {TransactionToken}", _outSqlToken);
